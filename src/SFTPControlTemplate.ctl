@@ -1,0 +1,7 @@
+LOAD DATA
+INFILE '{0}.dat'
+INTO TABLE {0}
+FIELDS TERMINATED BY ','
+(
+{1}
+)
