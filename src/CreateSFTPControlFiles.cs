@@ -158,21 +158,25 @@ namespace QuavoVel {
         private void CreateFile(string table, string columnsString, string fileName) {
             // An existing file of the same name is overwritten.
             TextWriter outputFile = System.IO.File.CreateText(string.Format("{0}\\{1}", outputPath, fileName));
+            StreamReader inputFile = null;
+            try {
+                // Open up the text template file for appending values into its 'variables'
+                FileInfo fi = new FileInfo(Assembly.GetEntryAssembly().Location);
+                string workingDir = fi.Directory.ToString();
+                string templateFilename = workingDir + "\\SFTPControlTemplate.ctl";
+                inputFile = System.IO.File.OpenText(templateFilename);
 
-            // Open up the text template file for appending values into its 'variables'
-            FileInfo fi = new FileInfo(Assembly.GetEntryAssembly().Location);
-            string workingDir = fi.Directory.ToString();
-            string templateFilename = workingDir + "\\SFTPControlTemplate.ctl";
-            StreamReader inputFile = System.IO.File.OpenText(templateFilename);
-
-            // The template is used as a format string: {0} is replaced by the table name and {1}
-            // by the column list. Any other literal brace in the template must be doubled, or
-            // Format throws.
-            string fileContents = string.Format(inputFile.ReadToEnd(), table, columnsString);
-            outputFile.WriteLine(fileContents);
-
-            outputFile.Close();
-            inputFile.Close();
+                // The template is used as a format string: {0} is replaced by the table name and {1}
+                // by the column list. Any other literal brace in the template must be doubled, or
+                // Format throws.
+                string fileContents = string.Format(inputFile.ReadToEnd(), table, columnsString);
+                outputFile.WriteLine(fileContents);
+            } finally {
+                outputFile.Close();
+                if (inputFile != null) {
+                    inputFile.Close();
+                }
+            }
         }
 
         private List<string> GetColumnsForTable(OracleConnection dbConnection, string tableName) {
@@ -213,14 +217,14 @@ namespace QuavoVel {
             if (type == "structure") {
                 command.CommandText = @"SELECT table_name " +
                                         "FROM   user_tables " +
-                                        "WHERE  table_name LIKE 'AG_%' " +
+                                        "WHERE  table_name LIKE 'AG\\_%' ESCAPE '\\' " +
                                         "OR table_name IN ( " +
                                            "'EXT_EPSD_IMPORT_MEMBER_REL', " +
                                            "'EXT_EPSD_IMPORT_ATTR_DEF_POT' )";
             } else {
                 command.CommandText = @"SELECT table_name " +
                                         "FROM   user_tables " +
-                                        "WHERE  table_name LIKE 'PKB_ACTUAL_%'";
+                                        "WHERE  table_name LIKE 'PKB\\_ACTUAL\\_%' ESCAPE '\\'";
             }
             OracleDataReader reader = command.ExecuteReader();
             while (reader.Read()) {
